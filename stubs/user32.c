@@ -327,21 +327,23 @@ EXPORT HWND GetForegroundWindow(void) {
     return top_of(focus);
 }
 
-EXPORT BOOL GetCursorPos(POINT *point) {
+/* Reads the pointer's position on the screen and its button state. */
+static int query_pointer(POINT *point, unsigned *mask) {
     Window unused, child;
-    int x, y, local_x, local_y;
+    int local_x, local_y;
+    return begin() && XQueryPointer(dpy, root, &unused, &child, &point->x, &point->y, &local_x, &local_y, mask);
+}
+
+EXPORT BOOL GetCursorPos(POINT *point) {
     unsigned mask;
-    if (!begin() || !XQueryPointer(dpy, root, &unused, &child, &x, &y, &local_x, &local_y, &mask)) return 0;
-    *point = (POINT) {x, y};
-    return 1;
+    return query_pointer(point, &mask);
 }
 
 /* Only VK_LBUTTON (1) is read, from the pointer's first button. */
 EXPORT int16_t GetAsyncKeyState(int key) {
-    Window unused, child;
-    int x, y, local_x, local_y;
+    POINT point;
     unsigned mask;
-    if (!begin() || key != 1 || !XQueryPointer(dpy, root, &unused, &child, &x, &y, &local_x, &local_y, &mask)) return 0;
+    if (key != 1 || !query_pointer(&point, &mask)) return 0;
     return (mask & Button1Mask) ? (int16_t) 0x8000 : 0;
 }
 
