@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 /*
- * 最朴素的证明题，只负责回答一件事：桌面窗口到底为什么还没接住。
+ * A plain probe that answers one question only: why the desktop has not taken the window yet.
  */
 public static class PondDesktopDiagnosis {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -120,7 +120,8 @@ public static class PondDesktopDiagnosis {
 }
 
 /*
- * 记住哪些窗口正在全屏：焦点移走之后，已经记住的全屏窗口照样沿用。
+ * Remembers which windows are fullscreen: once remembered, a fullscreen window stays so after the
+ * focus moves away.
  */
 public sealed class PondFullscreenTracker {
     public sealed class Sample {
@@ -137,7 +138,8 @@ public sealed class PondFullscreenTracker {
         get { return remembered.Count; }
     }
 
-    /* 只认自己的窗口：别的窗口碰巧 Handle 相同也不算数。 */
+    /* Matches only the remembered window: another window that happens to have the same Handle does
+       not count. */
     public bool Contains(long handle, uint owner) {
         uint saved;
 
@@ -148,9 +150,10 @@ public sealed class PondFullscreenTracker {
     }
 
     /*
-     * 重新认定「谁在全屏」。
+     * Decides anew which windows are fullscreen.
      *
-     * 只记「焦点在它上面且确实铺满」的；已经记住的照样沿用。
+     * Only a window that has the focus and really fills its monitor is admitted; one already
+     * remembered stays.
      */
     public void Update(IEnumerable<Sample> samples) {
         // Building a fresh map drops every window missing from this sample set or no longer
@@ -181,9 +184,9 @@ public sealed class PondFullscreenTracker {
     }
 
     /*
-     * 这块区域是不是铺住了整块显示器？
+     * Does this rectangle cover the whole monitor?
      *
-     * 每条边留一点余量（8 px）。
+     * Each edge has a little allowance (8 px).
      */
     public static bool Covers(
         int left,
