@@ -53,7 +53,7 @@ public static class PondDesktopInput{
     lastClickStage=stage;
     IntPtr hit=WindowFromPoint(p),root=GetAncestor(hit,2);
     Rect bounds;bool hasBounds=GetWindowRect(controls,out bounds)&&bounds.Right>bounds.Left&&bounds.Bottom>bounds.Top;
-    double localX=hasBounds?(double)(p.X-bounds.Left)/(double)(bounds.Right-bounds.Left):-1,localY=hasBounds?(double)(p.Y-bounds.Top)/(double)(bounds.Bottom-bounds.Top):-1;
+    double localX=hasBounds?(double)(p.X-bounds.Left)/(bounds.Right-bounds.Left):-1,localY=hasBounds?(double)(p.Y-bounds.Top)/(bounds.Bottom-bounds.Top):-1;
     Console.WriteLine("{\"type\":\"input-trace\",\"traceId\":"+clickSequence+
       ",\"stage\":\""+stage+"\",\"role\":\""+InputRole(hit,scene,controls)+"\""+
       ",\"displayId\":\""+displayId+"\",\"hitHandle\":\""+hit.ToInt64()+"\""+
@@ -266,7 +266,7 @@ public static class PondDesktopInput{
           if(click){
             IntPtr under=WindowFromPoint(p);IntPtr underRoot=GetAncestor(under,2);
             // Clicks on the panel or a taskbar are not reported as blocked.
-            if(click&&!SameWindow(underRoot,GetAncestor(controls,2))&&Class(underRoot)!="Shell_TrayWnd"&&Class(underRoot)!="Shell_SecondaryTrayWnd"){
+            if(!SameWindow(underRoot,GetAncestor(controls,2))&&Class(underRoot)!="Shell_TrayWnd"&&Class(underRoot)!="Shell_SecondaryTrayWnd"){
               for(int i=0;i<hs.Length;i++){
                 Rect r;
                 if(!IsWindow(hs[i])||!GetWindowRect(hs[i],out r)||p.X<r.Left||p.X>=r.Right||p.Y<r.Top||p.Y>=r.Bottom)continue;
