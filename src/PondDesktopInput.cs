@@ -143,8 +143,8 @@ public static class PondDesktopInput{
     if(wasIconic){
       restore();if(iconic(controls))return false;
     }
-    // Restore may move owned panels above the empty subject-surface anchor;
-    // sample the shell order at the actual placement instant.
+    // A restore may move the panel, so the window above the shell is read again just before the
+    // panel is placed.
     IntPtr anchor=previous(shell);if(SameWindow(anchor,controls))return wasIconic;
     return place(anchor);
   }

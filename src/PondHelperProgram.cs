@@ -123,9 +123,9 @@ public static class PondHelperProgram {
         monitor.Tick(snapshot, show, hide, failedRepair, 3100L);
         if (failed != 1) throw new Exception("Runtime repair not rate limited");
     }
-    /* Focused contract: resume once restores z-order below Pond and above
-       Windows desktop icons; minimized, intentionally hidden, hidden-bridge,
-       and absent windows are ignored without extra actions. */
+    /* One pass restores the controls to below the app and above the Windows
+       desktop icons, and a minimized window is restored; a window hidden on
+       purpose and a hidden shell are left alone without extra actions. */
     private static void TestControlsOrder() {
         IntPtr ui = new IntPtr(1), shell = new IntPtr(2), application = new IntPtr(3), image = new IntPtr(4);
         var order = new List<IntPtr> { application, ui, image, shell };
